@@ -1,0 +1,52 @@
+using Ionic.Zip;
+using System.IO;
+
+namespace F4Updater
+{
+    public class ZIP
+    {
+        public void UnZipFiles(string sourceFilePath, string destinationFolder, bool removeZipFileWhenExtracted = true)
+        {
+            if (!string.IsNullOrEmpty(sourceFilePath))
+            {
+                if (!Directory.Exists(destinationFolder))
+                {
+                    Directory.CreateDirectory(destinationFolder);
+                }
+
+                using (ZipFile zipFile = ZipFile.Read(sourceFilePath))
+                {
+                    foreach (ZipEntry e in zipFile)
+                    {
+                        try
+                        {
+                            e.Extract(destinationFolder, ExtractExistingFileAction.OverwriteSilently);
+                        }
+                        catch (IOException ioException)
+                        {
+                            bool foundAndDeleted = false;
+                            foreach (string extension in new string[] { ".tmp", ".PendingOverwrite" })
+                            {
+                                string str = Path.Combine(destinationFolder, e.FileName) + extension;
+                                if (File.Exists(str))
+                                {
+                                    File.Delete(str);
+                                    foundAndDeleted = true;
+                                }
+                            }
+                            if (!foundAndDeleted)
+                            {
+                                throw ioException;
+                            }
+                            e.Extract(destinationFolder, ExtractExistingFileAction.OverwriteSilently);
+                        }
+                    }
+                }
+                if (removeZipFileWhenExtracted)
+                {
+                    File.Delete(sourceFilePath);
+                }
+            }
+        }
+    }
+}
