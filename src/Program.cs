@@ -66,8 +66,11 @@ namespace F4Updater
                 if (success)
                 {
                     //RUN Fort4
-                    RunFort();
+                    success = RunFort();
+                }
 
+                if (success)
+                {
                     Console.WriteLine("");
                     tresc = "ZAKOŃCZONO!";
                     Console.WriteLine(tresc);
@@ -201,7 +204,7 @@ namespace F4Updater
 
         }
 
-        private static void RunFort()
+        private static bool RunFort()
         {
             //uruchamiam Fort4.exe
             Console.WriteLine("");
@@ -219,11 +222,13 @@ namespace F4Updater
                 process.Start();
 
                 logs.Append(prefix + "Aplikacja Fort4 została uruchomiona." + nl);
+                return true;
             }
             catch (Exception ex)
             {
                 logs.Append(prefix + ex.Message);
                 Console.WriteLine(ex.Message);
+                return false;
             }
         }
 

@@ -69,6 +69,19 @@ namespace F4Updater.Tests
         }
 
         [Fact]
+        public void FortMissing_ErrorShown_NotFinished()
+        {
+            File.Delete(Path.Combine(work, "Fort4.exe"));
+            ZipTests.MakeZip(zip, "a.txt", "nowy");
+
+            string output = Run();
+
+            Assert.Contains("Fort4.exe", output);
+            Assert.DoesNotContain("ZAKOŃCZONO!", output);
+            Assert.EndsWith("Aby zakończyć, wciśnij dowolny klawisz...", output.Trim());
+        }
+
+        [Fact]
         public void Refuses_WhileFortRuns()
         {
             string fort = Path.Combine(ZipTests.TempDir(), "Fort4");
