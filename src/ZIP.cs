@@ -27,10 +27,10 @@ namespace F4Updater
                             bool foundAndDeleted = false;
                             foreach (string extension in new string[] { ".tmp", ".PendingOverwrite" })
                             {
-                                string str = Path.Combine(destinationFolder, e.FileName) + extension;
-                                if (File.Exists(str))
+                                string tempFilePath = Path.Combine(destinationFolder, e.FileName) + extension;
+                                if (File.Exists(tempFilePath))
                                 {
-                                    File.Delete(str);
+                                    File.Delete(tempFilePath);
                                     foundAndDeleted = true;
                                 }
                             }
