@@ -163,7 +163,7 @@ namespace F4Updater
         }
         private static void ZapiszLogi()
         {
-            if ((logs != null && logs.Length > 0))
+            if (logs != null && logs.Length > 0)
             {
                 ZapiszLog(logs.ToString());
                 logs.Clear();
